@@ -22,8 +22,7 @@ namespace Obrotro.Cds.MachineCreationServicesPlugin.Tests
         private const string ToggleKey = @"SYSTEM\CurrentControlSet\Control\Obrotro";
         private static readonly string persistentFolder = Path.Combine(Path.GetTempPath(), "mcs-tests-" + Guid.NewGuid());
         private static readonly string machineFile = persistentFolder + "-machine.json";
-        private static readonly List<PluginCommandQueueMessage> sent = new List<PluginCommandQueueMessage>();
-        private static readonly List<bool> flags = new List<bool>();
+        private static readonly List<(PluginCommandQueueMessage Message, bool Flag)> sent = new List<(PluginCommandQueueMessage, bool)>();
 
         static PluginTests()
         {
@@ -33,8 +32,7 @@ namespace Obrotro.Cds.MachineCreationServicesPlugin.Tests
             {
                 lock (sent)
                 {
-                    sent.Add(message);
-                    flags.Add(flag);
+                    sent.Add((message, flag));
                 }
             };
             new VdaPlugin().StartPlugin();
@@ -45,7 +43,6 @@ namespace Obrotro.Cds.MachineCreationServicesPlugin.Tests
             lock (sent)
             {
                 sent.Clear();
-                flags.Clear();
             }
             foreach (var file in Directory.GetFiles(persistentFolder))
             {
@@ -107,7 +104,7 @@ namespace Obrotro.Cds.MachineCreationServicesPlugin.Tests
             return Json(Encoding.UTF8.GetString(message));
         }
 
-        private static List<PluginCommandQueueMessage> Sent()
+        private static List<(PluginCommandQueueMessage Message, bool Flag)> Sent()
         {
             lock (sent)
             {
@@ -139,11 +136,11 @@ namespace Obrotro.Cds.MachineCreationServicesPlugin.Tests
             }
 
             var messages = Sent();
-            Assert.Equal(new[] { "ActivationStatus", "IdentityCheckAlert", "RequestAzureArcOnboarding" }, messages.Select(m => m.Name));
-            Assert.Equal(new[] { false, false, true }, flags);
-            Assert.Equal(new Dictionary<string, string> { ["ProductKeyType"] = "MAK", ["Status"] = "Inactive" }, Json(messages[0].Message));
-            Assert.Equal(new Dictionary<string, string> { ["Status"] = "machine identity lost" }, Json(messages[1].Message));
-            var azureArcStatus = Json(messages[2].Message);
+            Assert.Equal(new[] { "ActivationStatus", "IdentityCheckAlert", "RequestAzureArcOnboarding" }, messages.Select(m => m.Message.Name));
+            Assert.Equal(new[] { false, false, true }, messages.Select(m => m.Flag));
+            Assert.Equal(new Dictionary<string, string> { ["ProductKeyType"] = "MAK", ["Status"] = "Inactive" }, Json(messages[0].Message.Message));
+            Assert.Equal(new Dictionary<string, string> { ["Status"] = "machine identity lost" }, Json(messages[1].Message.Message));
+            var azureArcStatus = Json(messages[2].Message.Message);
             Assert.Equal("Unknown", azureArcStatus["Status"]);
             Assert.NotEmpty(azureArcStatus["Message"]);
         }
@@ -176,8 +173,8 @@ namespace Obrotro.Cds.MachineCreationServicesPlugin.Tests
             }
             else
             {
-                Assert.Equal("ActivationStatus", Assert.Single(messages).Name);
-                Assert.Equal(Json(expected), Json(messages[0].Message));
+                Assert.Equal("ActivationStatus", Assert.Single(messages).Message.Name);
+                Assert.Equal(Json(expected), Json(messages[0].Message.Message));
             }
         }
 
