@@ -35,8 +35,8 @@ namespace Obrotro.Cds.MachineCreationServicesPlugin
             try
             {
                 /* Get AzureArc toggle value from windows */
-                var toggleValue = (int)Microsoft.Win32.Registry.GetValue(RegistryKeyName, RegistryValueName, -1);
-                // Only a value of exactly 1 proceeds; a missing value defaults to -1 and returns
+                var toggleValue = (int)(Microsoft.Win32.Registry.GetValue(RegistryKeyName, RegistryValueName, -1) ?? -1);
+                // Only a value of exactly 1 proceeds; a missing key or value defaults to -1 and returns
                 // silently, so nothing is sent to the broker. A value stored as a string fails the
                 // int cast and lands in the catch below, which does send an Unknown status.
                 if (toggleValue == 1)

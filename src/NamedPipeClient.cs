@@ -29,11 +29,20 @@ namespace Obrotro.Cds.MachineCreationServicesPlugin
 
             // Client::Pipe::NamedPipeClientStream::Connect(int timeout) — This method establishes a connection to a named
             // pipe server by using a specified time-out interval.
-            pipe.Connect(DefaultTimeout);
+            try
+            {
+                pipe.Connect(DefaultTimeout);
 
-            // Read mode can only be set after connecting; message mode is what lets ReadString
-            // detect message boundaries.
-            pipe.ReadMode = PipeTransmissionMode.Message;
+                // Read mode can only be set after connecting; message mode is what lets ReadString
+                // detect message boundaries.
+                pipe.ReadMode = PipeTransmissionMode.Message;
+            }
+            catch
+            {
+                // The caller gets no client to close, so the stream is released here.
+                pipe.Dispose();
+                throw;
+            }
 
             return new NamedPipeClient(pipe);
         }

@@ -146,13 +146,12 @@ namespace Obrotro.Cds.MachineCreationServicesPlugin
                     }
                     break;
                 case "DepositConfirmationIdAndActivate":
-                    // Parsing sits outside the try, so bad JSON throws out of the handler instead
-                    // of setting an Error status.
-                    var parameters = JsonConvert.DeserializeObject<Dictionary<string, string>>(
-                        Encoding.UTF8.GetString(message.Message));
-
                     try
                     {
+                        // Bad JSON lands in the catch below and sets an Error status.
+                        var parameters = JsonConvert.DeserializeObject<Dictionary<string, string>>(
+                            Encoding.UTF8.GetString(message.Message));
+
                         // The parameters are saved before activation, so a failed activation still
                         // leaves them for a retry at the next registration.
                         MultipleActivationKey.SaveConfirmationIdforReboot(parameters, persistantDataLocation);

@@ -206,6 +206,10 @@ namespace Obrotro.Cds.MachineCreationServicesPlugin.Tests
             answer = Send("DepositConfirmationIdAndActivate", parameters);
             Assert.Equal(PluginSynchronousMessageSuccessStatus.Error, answer.Status);
             Assert.Contains("Value not found to enumerate", Json(answer.Message)["Status"]);
+
+            answer = Send("DepositConfirmationIdAndActivate", "[\"123456\"]");
+            Assert.Equal(PluginSynchronousMessageSuccessStatus.Error, answer.Status);
+            Assert.Contains("JsonSerializationException", Json(answer.Message)["Status"]);
         }
 
         [Fact]
