@@ -30,8 +30,8 @@ namespace Obrotro.Cds.MachineCreationServicesPlugin
             try
             {
                 string filePath = Path.Combine(persistantDataLocation, makFileName);
-                string convertdictionaryToJsonString = JsonConvert.SerializeObject(wmiParameter, Formatting.Indented);
-                File.WriteAllText(filePath, convertdictionaryToJsonString);
+                string json = JsonConvert.SerializeObject(wmiParameter, Formatting.Indented);
+                File.WriteAllText(filePath, json);
             }
             catch (Exception e)
             {
@@ -51,9 +51,9 @@ namespace Obrotro.Cds.MachineCreationServicesPlugin
             // Active means a Windows product with an installed key and LicenseStatus 1; any
             // matching instance is enough.
             SelectQuery query = new SelectQuery("SELECT * FROM SoftwareLicensingProduct WHERE ApplicationID = '" + windowsApplicationID + "' and PartialProductKey!=null and LicenseStatus = 1");
-            ManagementObjectSearcher objSerchervar = new ManagementObjectSearcher(scope, query);
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
 
-            using (var collection = objSerchervar.Get())
+            using (var collection = searcher.Get())
             {
                 return collection.Count > 0;
             }
@@ -67,21 +67,21 @@ namespace Obrotro.Cds.MachineCreationServicesPlugin
             // Only the first product with an installed key is inspected. If none is found, false
             // is returned and ProductKeyType is left unset.
             var queryLicenseType = new ObjectQuery("SELECT ProductKeyChannel FROM SoftwareLicensingProduct WHERE PartialProductKey!=null and ApplicationID = '" + windowsApplicationID + "'");
-            ManagementObjectSearcher searchProcedureLicenseType = new ManagementObjectSearcher(scope, queryLicenseType);
-            using (var collection = searchProcedureLicenseType.Get())
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, queryLicenseType);
+            using (var collection = searcher.Get())
             {
-                var feature = collection?.OfType<ManagementObject>().FirstOrDefault();
-                if (feature != null)
+                var product = collection?.OfType<ManagementObject>().FirstOrDefault();
+                if (product != null)
                 {
-                    var my_key_channel = feature["ProductKeyChannel"]?.ToString();
+                    var keyChannel = product["ProductKeyChannel"]?.ToString();
                     // Uses exact, case-sensitive channel strings. Add throws if ProductKeyType is
                     // already present, so the dictionary passed in must not already hold that key.
-                    if (my_key_channel == "Volume:MAK")
+                    if (keyChannel == "Volume:MAK")
                     {
                         activationStatusMessagetoMCS.Add("ProductKeyType", "MAK");
                         return true;
                     }
-                    else if (my_key_channel == "Volume:GVLK")
+                    else if (keyChannel == "Volume:GVLK")
                     {
                         // GVLK is reported as KMS but still returns false, so no offline deposit
                         // is attempted.
@@ -105,19 +105,19 @@ namespace Obrotro.Cds.MachineCreationServicesPlugin
         {
             // A forward-only enumeration is enough because the results are walked once.
             var enumerationOptions = new EnumerationOptions { Rewindable = false };
-            var ManagementScopeChk = new ManagementScope("\\\\localhost\\Root\\Obrotro\\DesktopInformation");
+            var desktopInfoScope = new ManagementScope("\\\\localhost\\Root\\Obrotro\\DesktopInformation");
 
             SelectQuery query = new SelectQuery("SELECT * FROM Obrotro_virtualDesktopInfo");
-            var objSerchervar = new ManagementObjectSearcher(ManagementScopeChk, query, enumerationOptions);
-            using (var queryCollection = objSerchervar.Get())
+            var searcher = new ManagementObjectSearcher(desktopInfoScope, query, enumerationOptions);
+            using (var queryCollection = searcher.Get())
             {
                 foreach (var manObject in queryCollection)
                 {
                     var properties = (ManagementObject)manObject;
-                    var query_result = properties["ProvisioningType"]?.ToString();
+                    var provisioningType = properties["ProvisioningType"]?.ToString();
                     // True if any instance reports MachineCreationServices; an empty class or
                     // other values give false.
-                    if (query_result == "MachineCreationServices")
+                    if (provisioningType == "MachineCreationServices")
                         return true;
                 }
                 return false;
@@ -129,7 +129,7 @@ namespace Obrotro.Cds.MachineCreationServicesPlugin
         /// </summary>
         public static Dictionary<string, string> GetConfirmationIDFromBrokerAgentInfo(string persistantDataLocation)
         {
-            Dictionary<string, string> consentIDFromBrokerAgentInfo = null;
+            Dictionary<string, string> confirmationIDFromBrokerAgentInfo = null;
 
             try
             {
@@ -138,7 +138,7 @@ namespace Obrotro.Cds.MachineCreationServicesPlugin
                     string filePath = Path.Combine(persistantDataLocation, makFileName);
                     if (File.Exists(filePath))
                     {
-                        consentIDFromBrokerAgentInfo = JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(filePath));
+                        confirmationIDFromBrokerAgentInfo = JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(filePath));
                     }
                 }
             }
@@ -146,7 +146,7 @@ namespace Obrotro.Cds.MachineCreationServicesPlugin
             {
                 PluginTrace.TraceObj.TraceErr($"Exception while Getting ConfirmationID from BrokerAgentInfo : {ex.ToString()}");
             }
-            return consentIDFromBrokerAgentInfo;
+            return confirmationIDFromBrokerAgentInfo;
         }
 
         /// <summary>
@@ -159,11 +159,11 @@ namespace Obrotro.Cds.MachineCreationServicesPlugin
 
             var scope = GetScope();
 
-            var par = new ObjectQuery("SELECT OfflineInstallationId,ProductKeyID FROM SoftwareLicensingProduct WHERE ApplicationID = '" + windowsApplicationID + "' and PartialProductKey!=null");
-            ManagementObjectSearcher quer = new ManagementObjectSearcher(scope, par);
-            using (var que_coll = quer.Get())
+            var query = new ObjectQuery("SELECT OfflineInstallationId,ProductKeyID FROM SoftwareLicensingProduct WHERE ApplicationID = '" + windowsApplicationID + "' and PartialProductKey!=null");
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
+            using (var collection = searcher.Get())
             {
-                var winObj = que_coll?.OfType<ManagementObject>().FirstOrDefault();
+                var winObj = collection?.OfType<ManagementObject>().FirstOrDefault();
                 if (winObj != null)
                 {
                     /* Get Installation ID from Windows */
@@ -224,13 +224,13 @@ namespace Obrotro.Cds.MachineCreationServicesPlugin
             {
                 // If several products match, the last ID wins; if none match, activationId stays
                 // empty and the deposit fails in ExecuteMethod's count check.
-                foreach (var id in collectionIDSearch)
+                foreach (var product in collectionIDSearch)
                 {
                     // ToString throws when ID is null, so the null test on the next line never
                     // sees a null.
-                    var product_id = ((ManagementObject)id)["ID"].ToString();
-                    if (product_id != null)
-                        activationId = product_id;
+                    var productId = ((ManagementObject)product)["ID"].ToString();
+                    if (productId != null)
+                        activationId = productId;
                 }
 
                 //https://docs.microsoft.com/en-us/windows/win32/wmisdk/wmi-reference
@@ -290,10 +290,10 @@ namespace Obrotro.Cds.MachineCreationServicesPlugin
                     {
                         try
                         {
-                            Dictionary<string, string> consentIDFromBrokerAgentInfo = GetConfirmationIDFromBrokerAgentInfo(PersistentDataLocation);
-                            if (consentIDFromBrokerAgentInfo != null)
+                            Dictionary<string, string> confirmationIDFromBrokerAgentInfo = GetConfirmationIDFromBrokerAgentInfo(PersistentDataLocation);
+                            if (confirmationIDFromBrokerAgentInfo != null)
                             {
-                                ActivateWindowsWithConfirmationId(consentIDFromBrokerAgentInfo);
+                                ActivateWindowsWithConfirmationId(confirmationIDFromBrokerAgentInfo);
                             }
                         }
                         catch (Exception exc)
