@@ -80,10 +80,10 @@ namespace Obrotro.Cds.MachineCreationServicesPlugin
             }
         }
 
-        public bool WriteString(string reply)
+        public bool WriteString(string message)
         {
             // UTF-8 without a BOM, so the server does not see stray leading bytes.
-            var messageBuffer = ConvertStringToByteArray(reply);
+            var messageBuffer = ConvertStringToByteArray(message);
 
             PluginTrace.TraceObj.TraceMsg($"NamedPipeClient:Send: Entry");
 

@@ -129,7 +129,7 @@ namespace Obrotro.Cds.MachineCreationServicesPlugin
             PluginTrace.TraceObj.TraceEntryExit("ProcessSynchronousMessage: Entry");
 
             var response = new PluginSynchronousMessageResponse(PluginSynchronousMessageSuccessStatus.Success, "", Array.Empty<byte>());
-            Dictionary<string, string> activationStatusToMCS = new Dictionary<string, string>();
+            Dictionary<string, string> messageToMCS = new Dictionary<string, string>();
 
             switch (message.CommandName)
             {
@@ -138,7 +138,7 @@ namespace Obrotro.Cds.MachineCreationServicesPlugin
                     {
                         // A WMI failure is only traced; the status stays Success and an empty
                         // dictionary is returned.
-                        activationStatusToMCS = MultipleActivationKey.GetMAKActivationParametersFromWindows();
+                        messageToMCS = MultipleActivationKey.GetMAKActivationParametersFromWindows();
                     }
                     catch (Exception e)
                     {
@@ -156,14 +156,14 @@ namespace Obrotro.Cds.MachineCreationServicesPlugin
                         // leaves them for a retry at the next registration.
                         MultipleActivationKey.SaveConfirmationIdforReboot(parameters, persistantDataLocation);
                         MultipleActivationKey.ActivateWindowsWithConfirmationId(parameters);
-                        activationStatusToMCS["Status"] = "SuccessfullyActivated";
+                        messageToMCS["Status"] = "SuccessfullyActivated";
                         response.Status = PluginSynchronousMessageSuccessStatus.Success;
                     }
                     catch (Exception e)
                     {
                         // The whole exception text, including the stack, goes back to the broker
                         // as the Status value.
-                        activationStatusToMCS["Status"] = e.ToString();
+                        messageToMCS["Status"] = e.ToString();
                         response.Status = PluginSynchronousMessageSuccessStatus.Error;
                     }
 
@@ -174,13 +174,13 @@ namespace Obrotro.Cds.MachineCreationServicesPlugin
                         /* Start onboarding azure arc process */
                         AzureArcOnboarding.StartAzureArcOnboardingProcess(message);
                         /* Onboarding successed , return device is connected to MCS */
-                        activationStatusToMCS["Status"] = "Connected";
+                        messageToMCS["Status"] = "Connected";
                         response.Status = PluginSynchronousMessageSuccessStatus.Success;
                     }
                     catch (Exception e)
                     {
                         PluginTrace.TraceObj.TraceErr($"Failed to start Azure Arc onboarding process with exception {e.ToString()}");
-                        activationStatusToMCS["Status"] = "Unknown";
+                        messageToMCS["Status"] = "Unknown";
                         response.Status = PluginSynchronousMessageSuccessStatus.Error;
                         response.ErrorMessage = e.Message;
                     }
@@ -191,7 +191,7 @@ namespace Obrotro.Cds.MachineCreationServicesPlugin
                     break;
             }
 
-            var serializedData = JsonConvert.SerializeObject(activationStatusToMCS);
+            var serializedData = JsonConvert.SerializeObject(messageToMCS);
             response.Message = Encoding.UTF8.GetBytes(serializedData);
 
             PluginTrace.TraceObj.TraceEntryExit("ProcessSynchronousMessage: Exit");
