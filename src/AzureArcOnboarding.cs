@@ -116,7 +116,7 @@ namespace Obrotro.Cds.MachineCreationServicesPlugin
             var statusCommandDict = new Dictionary<string, string>() { { "CommandName", StatusRequest } };
 
             /* convert to json */
-            var serializedData = JsonConvert.SerializeObject(statusCommandDict.ToDictionary(k => k.Key, v => v.Value));
+            var serializedData = JsonConvert.SerializeObject(statusCommandDict);
 
             /* talk with pvsagent check if machine connected to azure arc or not */
             TalkWithMachineIdentityService(serializedData, out string recvstr);

@@ -10,7 +10,7 @@ namespace Obrotro.Cds.MachineCreationServicesPlugin
 {
     public class MultipleActivationKey
     {
-        public static System.Management.ManagementScope GetScope()
+        public static ManagementScope GetScope()
         {
             // Connects to the local cimv2 namespace; Connect throws if WMI is unavailable, so
             // every caller can fail at this first step.
@@ -113,8 +113,7 @@ namespace Obrotro.Cds.MachineCreationServicesPlugin
             {
                 foreach (var manObject in queryCollection)
                 {
-                    var properties = (ManagementObject)manObject;
-                    var provisioningType = properties["ProvisioningType"]?.ToString();
+                    var provisioningType = manObject["ProvisioningType"]?.ToString();
                     // True if any instance reports MachineCreationServices; an empty class or
                     // other values give false.
                     if (provisioningType == "MachineCreationServices")
@@ -228,7 +227,7 @@ namespace Obrotro.Cds.MachineCreationServicesPlugin
                 {
                     // ToString throws when ID is null, so the null test on the next line never
                     // sees a null.
-                    var productId = ((ManagementObject)product)["ID"].ToString();
+                    var productId = product["ID"].ToString();
                     if (productId != null)
                         activationId = productId;
                 }
